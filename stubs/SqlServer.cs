@@ -164,9 +164,10 @@ namespace stubs
 				int len = rpc.ReadUInt16();
 				data.Write(rpc.ReadBytes(len), 0, len);
 			}
+			byte[] bytes = data.ToArray();
 			if(type == 0xE7)
-				return Encoding.Unicode.GetString(data.ToArray());
-			return data.ToArray();
+				return Encoding.Unicode.GetString(bytes);
+			return bytes;
 		}
 
 		private void WriteName(string name)
