@@ -34,6 +34,7 @@ namespace importlogo
 		private const string c_orglogo = "OrganizationLogo";
 		private const string c_userlogo = "UserLogo";
 		private string _dbserver;
+		private int _errorCode;
 
 		public int SetLogo(string name, string filename)
 		{
@@ -87,6 +88,7 @@ namespace importlogo
 				else
 				{
 					LogMessage("Error retrieving OUID for the specified user. Check the username");
+					con.Close();
 					errorCode = 1;
 					return errorCode;
 				}
@@ -94,6 +96,7 @@ namespace importlogo
 			catch(Exception ex)
 			{
 			    LogMessage("An exception occurred while retrieving ouid for the user. Error : {0}", ex.Message);
+			    con.Close();
 			    errorCode = 1;
 			    return errorCode;
 			}
@@ -147,7 +150,7 @@ namespace importlogo
 			ExecQuery(cmd);
 
 			con.Close();
-			return 0;
+			return _errorCode;
 		}
 
 		private string PrepareOUIDSelectUpdateQuery(string name)
@@ -178,8 +181,8 @@ namespace importlogo
 		}
 
 		/// <summary>
-		/// A failing statement is only logged. SetLogo still goes on and returns 0, so the exit
-		/// code does not show failed inserts or updates.
+		/// A failing statement is logged and sets the error code. SetLogo still runs the rest and
+		/// then returns 1, so the exit code shows failed inserts or updates.
 		/// </summary>
 		private void ExecQuery(SqlCommand cmd)
 		{
@@ -190,6 +193,7 @@ namespace importlogo
 			catch(Exception ex)
 			{
 				LogMessage("Failed while inserting blob. Error returned: {0}", ex.Message);					
+				_errorCode = 1;
 			}
 		}
 
