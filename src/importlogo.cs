@@ -45,7 +45,7 @@ namespace importlogo
 
 			try
 			{
-			    blobData = ReadLogFile(filename);
+			    blobData = ReadLogoFile(filename);
 			}
 
 			catch(Exception ex)
@@ -71,7 +71,7 @@ namespace importlogo
 
 			
 			LogMessage("Retrieving OUID for user [{0}]", name);
-			string query = PrepareOUIDSelectUpdateQuery(name);
+			string query = PrepareOUIDSelectQuery(name);
 			cmd.CommandText = query;
 			cmd.Parameters.Add(new SqlParameter("@userName", name));
 			
@@ -153,7 +153,7 @@ namespace importlogo
 			return _errorCode;
 		}
 
-		private string PrepareOUIDSelectUpdateQuery(string name)
+		private string PrepareOUIDSelectQuery(string name)
 		{
 			return "SELECT OUID FROM [User] WHERE UserName=@userName";
 		}
@@ -170,7 +170,7 @@ namespace importlogo
 			return String.Format("INSERT INTO OUConfig (Name,Category,OUID,Data) VALUES ('{0}','Branding','{1}',@data)", logotype, ouid.ToString());
 		}
 
-		private byte[] ReadLogFile(string filePath)
+		private byte[] ReadLogoFile(string filePath)
 		{
 			FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 			byte[] array = new byte[fs.Length];
