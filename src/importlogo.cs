@@ -21,8 +21,7 @@ namespace importlogo
 				return 1;
 			}
 			UpdateLogoBlob obj = new UpdateLogoBlob();
-			int result = obj.SetLogo(args[1],args[3]);
-			return result;
+			return obj.SetLogo(args[1],args[3]);
 		}
 
 		
@@ -61,7 +60,7 @@ namespace importlogo
 			// "value" to the bare file name, so "C:\logos\a.gif" is stored as "a.gif".
 			DictionaryEntry[] dictLogoInfo = (DictionaryEntry[])(new ArrayList(htLogoInfo)).ToArray(typeof(DictionaryEntry));
 			string dataValue = Serialize(dictLogoInfo);
-		    Console.WriteLine(Serialize(dictLogoInfo));
+		    Console.WriteLine(dataValue);
 
 			SqlConnection con = new SqlConnection(ConnectionString);
 			con.Open();
@@ -71,8 +70,7 @@ namespace importlogo
 
 			
 			LogMessage("Retrieving OUID for user [{0}]", name);
-			string query = PrepareOUIDSelectQuery(name);
-			cmd.CommandText = query;
+			cmd.CommandText = PrepareOUIDSelectQuery(name);
 			cmd.Parameters.Add(new SqlParameter("@userName", name));
 			
 			int ouid;
@@ -202,8 +200,7 @@ namespace importlogo
 		/// </summary>
 		private bool CheckLogoDBRecord(SqlCommand cmd, int ouid)
 		{
-			string sel = String.Format("SELECT OUConfigID FROM OUConfig WHERE name='{0}' and Category='Branding' and OUID='{1}'", c_resellerlogo, ouid.ToString());
-			cmd.CommandText = sel;
+			cmd.CommandText = String.Format("SELECT OUConfigID FROM OUConfig WHERE name='{0}' and Category='Branding' and OUID='{1}'", c_resellerlogo, ouid.ToString());
 			try
 			{
 				if(cmd.ExecuteScalar() != null)
@@ -250,7 +247,7 @@ namespace importlogo
 			byte[] bytBuffer = myStream.GetBuffer();
 			// Decoding runs to the stream's Capacity rather than its Length. The unused tail of
 			// the buffer is zero bytes, which the next line trims.
-			string xmlData = Encoding.UTF8.GetString(bytBuffer, 0, (int) myStream.Capacity);
+			string xmlData = Encoding.UTF8.GetString(bytBuffer, 0, myStream.Capacity);
 			return xmlData.TrimEnd(new char[] {'\0'});
 		}
 
