@@ -37,8 +37,6 @@ namespace importlogo
 
 		public int SetLogo(string name, string filename)
 		{
-			int errorCode = 0;
-			
 			LogMessage("Reading logo file [{0}]", filename);
 			byte[] blobData;
 
@@ -50,8 +48,7 @@ namespace importlogo
 			catch(Exception ex)
 			{
 			    LogMessage("Error reading logo file. Error : {0}", ex.Message);
-			    errorCode = 1;
-			    return errorCode;
+			    return 1;
 			}
 
 			Hashtable htLogoInfo = new Hashtable();
@@ -87,16 +84,14 @@ namespace importlogo
 				{
 					LogMessage("Error retrieving OUID for the specified user. Check the username");
 					con.Close();
-					errorCode = 1;
-					return errorCode;
+					return 1;
 				}
 			}
 			catch(Exception ex)
 			{
 			    LogMessage("An exception occurred while retrieving ouid for the user. Error : {0}", ex.Message);
 			    con.Close();
-			    errorCode = 1;
-			    return errorCode;
+			    return 1;
 			}
 
 			LogMessage("Updating logo in OUConfig table");
